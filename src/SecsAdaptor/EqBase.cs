@@ -16,7 +16,6 @@ using SecsAdaptor;
 using aWBTools;
 using System.Data;
 using System.Data.OleDb;
-using Keyence.AutoID.SDK;
 using SecsAdaptor.source;
 using PlcObj = SecsAdaptor.source.KPlckernel.PlcObj;
 

@@ -5,7 +5,7 @@ namespace SecsAdaptor
 {
     using KgsCommon;
     using ZALBETOR;
-    using SecsAdaptor.source.KPlckernel;
+    using static SecsAdaptor.source.KPlckernel;
     
     class KEqKernel : KCommonIF
     {

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using KgsCommon;
 using ELVENEX;
 using ZALBETOR;
-using SecsAdaptor.source.KPlckernel;
+using static SecsAdaptor.source.KPlckernel;
 namespace SecsAdaptor
 {
     internal class KSecsKernel : KCommonEqpSecs
