@@ -1,0 +1,51 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using KgsCommon;
+using Xunit;
+
+namespace SecsAdaptor.Tests
+{
+    /// <summary>Each test here starts its own program, as the README does.</summary>
+    public class StartTests
+    {
+        [Fact]
+        public void StartOpensItsLinksAndAnswersS1F13Only()
+        {
+            using (Adaptor adaptor = new Adaptor().Start())
+            {
+                Host host = adaptor.Host(false);
+                Assert.Null(host.Send(1, 1, null, 3000));
+
+                KSecsMessage reply = host.Send(1, 13, Item.L());
+                Assert.Equal(14, reply.Function);
+                Assert.Equal(0, reply.RootItem.ItemsByName["COMMACK"].AsByte);
+                Assert.Equal("SECSADPT", reply.RootItem.Items[1].Items[0].AsString.Trim());
+                Assert.Equal("1.0.0", reply.RootItem.Items[1].Items[1].AsString.Trim());
+
+                using (TcpClient eqpc = new TcpClient())
+                {
+                    eqpc.Connect(IPAddress.Loopback, 3002);
+                }
+                Assert.True(File.Exists(Path.Combine(adaptor.Root, "bin", "KGSMEMORYIODEMO.mem")));
+                Assert.False(adaptor.HasExited);
+            }
+        }
+
+        [Fact]
+        public void LinkLostTakesTheHostOfflineAndAsksForS1F13Again()
+        {
+            using (Adaptor adaptor = new Adaptor().Start())
+            {
+                Host host = adaptor.OnlineHost();
+                Assert.NotNull(host.WaitEvent(3));
+                adaptor.ReconnectHost();
+
+                Host again = adaptor.Host(false);
+                Assert.Null(again.Send(1, 3, Item.L(), 3000));
+                Assert.Equal(14, again.Send(1, 13, Item.L()).Function);
+                Assert.Equal(0, again.Send(1, 3, Item.L()).Function);
+            }
+        }
+    }
+}
