@@ -1159,6 +1159,7 @@ namespace SecsAdaptor
             dateTimeString = SysUtils.Now().DateTimeString();
             dateTimeString = SysUtils.StringReplaceAll(dateTimeString, "/", "");
             dateTimeString = SysUtils.StringReplaceAll(dateTimeString, ":", "");
+            dateTimeString = SysUtils.StringReplaceAll(dateTimeString, " ", "");
             m_Transaction.Secondary.RootItem.ItemsByName["TIME"].AsString = dateTimeString;
 
             SendReply(m_Transaction);
