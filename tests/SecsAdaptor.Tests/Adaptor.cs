@@ -54,6 +54,11 @@ namespace SecsAdaptor.Tests
             start.UseShellExecute = false;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             cv_Process = Process.Start(start);
+            return WaitForHsms();
+        }
+
+        public Adaptor WaitForHsms()
+        {
             DateTime until = DateTime.Now.AddSeconds(60);
             while (DateTime.Now < until)
             {
@@ -68,7 +73,7 @@ namespace SecsAdaptor.Tests
                 }
                 catch (SocketException)
                 {
-                    if (cv_Process.HasExited)
+                    if (cv_Process != null && cv_Process.HasExited)
                         throw new Exception("SecsAdaptor exited with code " + cv_Process.ExitCode);
                     Thread.Sleep(250);
                 }
