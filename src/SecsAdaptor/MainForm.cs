@@ -42,7 +42,7 @@ namespace SecsAdaptor
         public MainForm()
         {
             Text = "SecsAdaptor";
-            Size = new Size(640, 360);
+            Size = new Size(860, 400);
 
             MenuStrip menu = new MenuStrip();
             ToolStripMenuItem operation = new ToolStripMenuItem("Operation");

@@ -272,7 +272,7 @@ namespace KgsCommon
                 using (ZipArchive archive = new ZipArchive(ms, ZipArchiveMode.Read))
                 {
                     if (archive.Entries.Count == 0)
-                        return null;
+                        return new byte[0];
                     using (Stream es = archive.Entries[0].Open())
                     using (MemoryStream result = new MemoryStream())
                     {
