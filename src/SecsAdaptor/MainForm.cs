@@ -77,6 +77,7 @@ namespace SecsAdaptor
             cv_EqBase.MoveInLog = NewLog(logIni, "MoveInLog");
             cv_EqBase.MoveOutLog = NewLog(logIni, "MoveOutLog");
             cv_EqBase.WriteLog("SecsAdaptor started");
+            cv_EqBase.DoInitReportObj();
 
             cv_UIEvents.AddEventHandler("EQBASE_RECV_S10F3", OnAppEvent);
             cv_UIEvents.AddEventHandler("EQBASE_RECV_S10F5", OnAppEvent);

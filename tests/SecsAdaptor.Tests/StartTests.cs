@@ -1,4 +1,3 @@
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using KgsCommon;
@@ -12,14 +11,16 @@ namespace SecsAdaptor.Tests
         [Fact]
         public void StartOpensItsLinksAndAnswersS1F13Only()
         {
-            using (Adaptor adaptor = new Adaptor().Start())
+            using (Adaptor adaptor = new Adaptor())
             {
+                adaptor.SetWord(100, 25);
+                adaptor.Start();
                 Host host = adaptor.Host(false);
                 Assert.Null(host.Send(1, 1, null, 3000));
 
                 KSecsMessage reply = host.Send(1, 13, Item.L());
                 Assert.Equal(14, reply.Function);
-                Assert.Equal(0, reply.RootItem.ItemsByName["COMMACK"].AsByte);
+                Assert.Equal(0, reply.RootItem.Items[0].AsByte);
                 Assert.Equal("SECSADPT", reply.RootItem.Items[1].Items[0].AsString.Trim());
                 Assert.Equal("1.0.0", reply.RootItem.Items[1].Items[1].AsString.Trim());
 
@@ -27,7 +28,8 @@ namespace SecsAdaptor.Tests
                 {
                     eqpc.Connect(IPAddress.Loopback, 3002);
                 }
-                Assert.True(File.Exists(Path.Combine(adaptor.Root, "bin", "KGSMEMORYIODEMO.mem")));
+                host.Send(1, 17, null);
+                Assert.Equal(25, host.Send(1, 3, Item.L(Item.U4(1001))).RootItem.Items[0].AsI4);
                 Assert.False(adaptor.HasExited);
             }
         }
