@@ -174,8 +174,8 @@ namespace SecsAdaptor.Tests
         {
             Host host = cv_Adaptor.OnlineHost();
             Act("Speed Set", "RCP003", "transfer_speed", "9.9", "Blower_Frequency", "61");
-            Assert.True(Adaptor.WaitUntil(() => RecipeValue(host, "RCP003", "transfer_speed") == "9.9"));
-            Assert.Equal("61", RecipeValue(host, "RCP003", "Blower_Frequency"));
+            Assert.True(Adaptor.WaitUntil(() => RecipeValue(host, "RCP003", "Blower_Frequency") == "61"));
+            Assert.Equal("9.9", RecipeValue(host, "RCP003", "transfer_speed"));
 
             Act("Speed Set", "NOPE", "transfer_speed", "1.1", "Blower_Frequency", "1");
             Thread.Sleep(1000);
