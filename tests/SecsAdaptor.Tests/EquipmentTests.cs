@@ -128,10 +128,10 @@ namespace SecsAdaptor.Tests
 
             Assert.Equal(0, Ack(host.Send(2, 41, Command("LOCAL"))));
             Assert.Equal(4u, host.WaitEvent(2).RootItem.Items[2].Items[0].Items[1].Items[0].AsU4);
-            Assert.Equal(0, cv_Adaptor.GetWord(12100));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(12100) == 0));
             Assert.Equal(0, Ack(host.Send(2, 41, Command("REMOTE"))));
             Assert.Equal(5u, host.WaitEvent(3).RootItem.Items[2].Items[0].Items[1].Items[0].AsU4);
-            Assert.Equal(1, cv_Adaptor.GetWord(12100));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(12100) == 1));
         }
 
         [Fact]

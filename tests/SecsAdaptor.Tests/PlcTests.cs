@@ -146,7 +146,7 @@ namespace SecsAdaptor.Tests
 
             Assert.Equal(0, Command(host, "LOCAL"));
             AssertControlState(host.WaitEvent(2), 4);
-            Assert.Equal(0, cv_Adaptor.GetWord(LocalRemoteWord));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(LocalRemoteWord) == 0));
             Assert.Null(host.WaitEvent(3, 600));
         }
 
@@ -160,7 +160,7 @@ namespace SecsAdaptor.Tests
             Assert.Equal(0, Command(host, "LOCAL"));
             cv_Adaptor.SetWord(LockWord, 0);
             Assert.Equal(0, Command(host, "REMOTE"));
-            Assert.Equal(1, cv_Adaptor.GetWord(LockWord));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(LockWord) == 1));
 
             Assert.Equal(0, Command(host, "LOCAL"));
             cv_Adaptor.SetWord(LockWord, 0);

@@ -143,14 +143,13 @@ namespace SecsAdaptor.Tests
             Act("Local");
             Assert.NotNull(host.WaitEvent(2));
             Assert.Equal(4u, host.Send(1, 3, Item.L(Item.U4(1))).RootItem.Items[0].AsU4);
-            Assert.Equal(0, cv_Adaptor.GetWord(12100));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(12100) == 0));
 
             cv_Adaptor.SetWord(910, 0);
             Act("Remote");
             Assert.NotNull(host.WaitEvent(3));
             Assert.Equal(5u, host.Send(1, 3, Item.L(Item.U4(1))).RootItem.Items[0].AsU4);
-            Assert.Equal(1, cv_Adaptor.GetWord(12100));
-            Assert.Equal(1, cv_Adaptor.GetWord(910));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(12100) == 1 && cv_Adaptor.GetWord(910) == 1));
         }
 
         [Fact]
