@@ -381,6 +381,7 @@ namespace SecsAdaptor
             cv_ChannelId = "SecsAdaptor";
             cv_LogModule = "SecsAdaptor";
             ConfigEventHandlers();
+            GetPLCIOFormXML();
             GetEQType();
             Thread thread1 = new Thread(new ThreadStart(ServerA));
             thread1.Start();
@@ -390,7 +391,6 @@ namespace SecsAdaptor
             cv_Plckernel = new KPlckernel();
             Random ser = new Random();
             cv_Serial = (uint)ser.Next();
-            GetPLCIOFormXML();
             GetREALPLCFormXML();
             GetAlarmMSGFromXML();
             GetOCRItemFormXML();
@@ -405,6 +405,7 @@ namespace SecsAdaptor
 
         public void close()
         {
+            recon = false;
             myListener.Stop();
         }
         private void ServerA()
@@ -420,12 +421,17 @@ namespace SecsAdaptor
                 }
                 catch
                 {
+                    continue;
                 }
-                if (Tcplist.Count > 0)
+                lock (Tcplist)
                 {
-                    Tcplist.RemoveAt(0);
+                    if (Tcplist.Count > 0)
+                    {
+                        Tcplist[0].Close();
+                        Tcplist.RemoveAt(0);
+                    }
+                    Tcplist.Add(newClient);
                 }
-                Tcplist.Add(newClient);
                 Rev(newClient);
             }
         }
@@ -451,6 +457,13 @@ namespace SecsAdaptor
             while (true)
             {
                 await Task.Delay(10);
+                lock (Tcplist)
+                {
+                    if (!Tcplist.Contains(NC))
+                    {
+                        break;
+                    }
+                }
                 try
                 {
                     nsteam = NC.GetStream();
@@ -539,11 +552,11 @@ namespace SecsAdaptor
                             {
                                 if (ReportObj.ContainsKey("LotID"))
                                 {
-                                    ReportObj["LotID"].Value = sArray1[0].Split(',')[1].Substring(0, 20).Trim();
+                                    ReportObj["LotID"].Value = sArray1[0].Split(',')[1].PadRight(23).Substring(0, 20).Trim();
                                 }
                                 if (ReportObj.ContainsKey("Panel"))
                                 {
-                                    ReportObj["Panel"].Value = sArray1[0].Split(',')[1].Substring(20, 3).Trim();
+                                    ReportObj["Panel"].Value = sArray1[0].Split(',')[1].PadRight(23).Substring(20, 3).Trim();
                                 }
                                 SendMessage("@YMOIN,0,");
                             }
@@ -559,6 +572,14 @@ namespace SecsAdaptor
                         sArray1 = null;
 
                     }
+                    else
+                    {
+                        lock (Tcplist)
+                        {
+                            Tcplist.Remove(NC);
+                        }
+                        NC.Close();
+                    }
                     nsteam = null;
                     data = null;
                 }
@@ -570,7 +591,11 @@ namespace SecsAdaptor
         public void SendMessage(string Message)
         {
 
-            List<TcpClient> _clients = Tcplist;
+            List<TcpClient> _clients;
+            lock (Tcplist)
+            {
+                _clients = new List<TcpClient>(Tcplist);
+            }
             for (int i = 0; i < _clients.Count; i++)
             {
                 try
@@ -1384,6 +1409,10 @@ namespace SecsAdaptor
                                 select_time = 1;
 
                             }
+                        }
+                        else
+                        {
+                            cv_SecsKernel.Send_S2F42_RemoteCommandReply(SysUtils.StrToUInt(tick), 0, lacklist);
                         }
 
                     }
@@ -2264,7 +2293,7 @@ namespace SecsAdaptor
                         }
                     }
                 }
-                if (!(EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epProcessing && cv_EQProcess == KEQProcess.eqContinueProcessing && g_EqBase.EQProcess == EqBase.KEQProcess.epDEV4Processing && g_EqBase.EQProcess == EqBase.KEQProcess.epContinueDEV4Processing && EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epOCAPProcessing) || !(EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.eqRollerTest))
+                if (!(EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epProcessing || cv_EQProcess == KEQProcess.eqContinueProcessing || g_EqBase.EQProcess == EqBase.KEQProcess.epDEV4Processing || g_EqBase.EQProcess == EqBase.KEQProcess.epContinueDEV4Processing || EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epOCAPProcessing) && !(EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.eqRollerTest))
                 {
                     SetPLCLock(true);
                     if (cv_EQType == KEQType.esATO)
@@ -2561,7 +2590,7 @@ namespace SecsAdaptor
                                     KEqKernel.FormatedRecipeParam obj = new KEqKernel.FormatedRecipeParam();
                                     if ((item.Value[i].Min != "" && item.Value[i].Max != ""))
                                     {
-                                        if (cv_JsonRecipeLise.Count > 0)
+                                        if (cv_JsonRecipeLise.Count > i)
                                         {
 
                                             obj.CCode = item.Value[i].Svid.ToString();
@@ -2602,7 +2631,6 @@ namespace SecsAdaptor
                                     }
                                 }
                             }
-                            break;
                         }
 
 
@@ -3190,19 +3218,21 @@ namespace SecsAdaptor
         public int accdbdel(string ppid)
         {
             string connectionString = "Provider = Microsoft.ACE.OLEDB.12.0;Data Source= " + cv_dbpath;
-            OleDbConnection conn = new OleDbConnection(connectionString);
-            conn.Open();
-            OleDbDataAdapter adp = new OleDbDataAdapter("SELECT *FROM Serial_Numbers", conn);
-            DataSet objSet = new DataSet();
-            adp.Fill(objSet);
+            using (OleDbConnection conn = new OleDbConnection(connectionString))
+            {
+                conn.Open();
+                OleDbDataAdapter adp = new OleDbDataAdapter("SELECT *FROM Serial_Numbers", conn);
+                DataSet objSet = new DataSet();
+                adp.Fill(objSet);
 
-            string strSQL = "DELETE FROM Serial_Numbers WHERE Serial_Number = ?";
-            OleDbCommand objCommand = new OleDbCommand(strSQL, conn);
-            objCommand.Parameters.AddWithValue("@ppid", ppid ?? "");
+                string strSQL = "DELETE FROM Serial_Numbers WHERE Serial_Number = ?";
+                OleDbCommand objCommand = new OleDbCommand(strSQL, conn);
+                objCommand.Parameters.AddWithValue("@ppid", ppid ?? "");
 
-            int intRecord = objCommand.ExecuteNonQuery();
-            conn.Close();
-            return intRecord;
+                int intRecord = objCommand.ExecuteNonQuery();
+                conn.Close();
+                return intRecord;
+            }
         }
         public string accdb(string ppid, string name)
         {

@@ -46,6 +46,13 @@ namespace SecsAdaptor.Tests
             return Path.Combine(Root, "config", m_Name);
         }
 
+        /// <summary>Replaces text in a config file of this copy (before Start).</summary>
+        public Adaptor Edit(string m_Name, string m_Old, string m_New)
+        {
+            File.WriteAllText(Config(m_Name), File.ReadAllText(Config(m_Name)).Replace(m_Old, m_New));
+            return this;
+        }
+
         /// <summary>Starts the program and waits until its HSMS port answers.</summary>
         public Adaptor Start()
         {
@@ -120,7 +127,7 @@ namespace SecsAdaptor.Tests
 
         public EqPc EqPc()
         {
-            if (cv_EqPc == null)
+            if (cv_EqPc == null || cv_EqPc.Closed)
                 cv_EqPc = new EqPc();
             return cv_EqPc;
         }
@@ -142,6 +149,13 @@ namespace SecsAdaptor.Tests
                 fs.Seek(2 * m_Port, SeekOrigin.Begin);
                 fs.Write(new[] { (byte)(m_Value & 0xFF), (byte)((m_Value >> 8) & 0xFF) }, 0, 2);
             }
+        }
+
+        /// <summary>Sets a PLC text of even length, two characters a word, the first in the low byte.</summary>
+        public void SetText(int m_Port, string m_Text)
+        {
+            for (int i = 0; i < m_Text.Length; i += 2)
+                SetWord(m_Port + i / 2, m_Text[i] | (m_Text[i + 1] << 8));
         }
 
         public int GetWord(int m_Port)
@@ -379,6 +393,7 @@ namespace SecsAdaptor.Tests
     {
         private readonly TcpClient cv_Client = new TcpClient();
         private readonly StringBuilder cv_Received = new StringBuilder();
+        private volatile bool cv_Closed = false;
 
         public EqPc()
         {
@@ -394,6 +409,7 @@ namespace SecsAdaptor.Tests
                         lock (cv_Received)
                             cv_Received.Append(Encoding.ASCII.GetString(buffer, 0, n));
                     }
+                    cv_Closed = true;
                 }
                 catch (Exception)
                 {
@@ -402,6 +418,12 @@ namespace SecsAdaptor.Tests
             reader.IsBackground = true;
             reader.Start();
             Thread.Sleep(300);
+        }
+
+        /// <summary>True once the program has closed this link.</summary>
+        public bool Closed
+        {
+            get { return cv_Closed; }
         }
 
         public void Send(string m_Text)

@@ -85,6 +85,18 @@ namespace SecsAdaptor.Tests
         }
 
         [Fact]
+        public void ANewEquipmentPcLinkClosesTheOldOne()
+        {
+            EqPc first = cv_Adaptor.EqPc();
+            using (EqPc second = new EqPc())
+            {
+                Assert.True(Adaptor.WaitUntil(() => first.Closed));
+                second.Send("@RONL,");
+                Assert.Equal("@YONL,", second.WaitFor("@YONL"));
+            }
+        }
+
+        [Fact]
         public void EquipmentPcAlarmIsAckedAndReported()
         {
             Host host = cv_Adaptor.OnlineHost();
@@ -113,6 +125,7 @@ namespace SecsAdaptor.Tests
             KSecsItem extra = host.Send(2, 41, Command("START", "SPEED", "9")).RootItem;
             Assert.Equal(3, extra.Items[0].AsByte);
             Assert.Equal(new[] { "SPEED:2" }, Errors(extra));
+            Assert.Equal(0, Ack(host.Send(2, 41, Command("LOT_INFO", "PPID", "RCP001"))));
 
             Assert.Null(host.Send(2, 41, Item.L(Item.A("START"), Item.L(), Item.A("x")), 3000));
             Assert.NotNull(host.WaitPrimary(9, 7));

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using KgsCommon;
@@ -47,6 +48,21 @@ namespace SecsAdaptor.Tests
                 Assert.Null(again.Send(1, 3, Item.L(), 3000));
                 Assert.Equal(14, again.Send(1, 13, Item.L()).Function);
                 Assert.Equal(0, again.Send(1, 3, Item.L()).Function);
+            }
+        }
+
+        /// <summary>Process programs, with EQTYPE MODE 1: S7F25 reads the PLC recipe of that name.</summary>
+        [Fact]
+        public void S7F25OnTheFirstEquipmentTypeAnswersTheNamedPlcRecipe()
+        {
+            using (Adaptor adaptor = new Adaptor().Edit("SecsAdaptor.ini", "MODE=0", "MODE=1"))
+            {
+                adaptor.SetText(1000, "RCP001");
+                adaptor.SetText(1100, "RCP002");
+                adaptor.SetWord(1110, 777);
+                KSecsItem cmds = adaptor.Start().OnlineHost().Send(7, 25, Item.A("RCP002")).RootItem.Items[3];
+                Assert.Equal(12, cmds.ItemNumber);
+                Assert.Equal(new[] { "TRUE", "sLength", "mm", "D", "777" }, Enumerable.Range(0, 5).Select(i => cmds.Items[0].Items[1].Items[i].AsString.Trim()));
             }
         }
     }

@@ -21,9 +21,7 @@ namespace SecsAdaptor.Tests
 
         public WindowFixture()
         {
-            string name = "RCP002";
-            for (int i = 0; i < name.Length; i += 2)
-                Adaptor.SetWord(1100 + i / 2, name[i] | (name[i + 1] << 8));
+            Adaptor.SetText(1100, "RCP002");
             Environment.CurrentDirectory = Path.Combine(Adaptor.Root, "bin");
             Common.PATH_MODULE_CONFIGS = Path.Combine(Adaptor.Root, "config") + "/";
             Common.PATHNAME_MODULE_INI = Common.PATH_MODULE_CONFIGS + "SecsAdaptor.ini";
