@@ -4,15 +4,25 @@ using Xunit;
 
 namespace SecsAdaptor.Tests
 {
+    /// <summary>The program with one more IOLIST signal, of the Exposure type.</summary>
+    public class PlcFixture : ProgramFixture
+    {
+        public PlcFixture() : base(m_Adaptor => m_Adaptor
+            .Edit("PLCIO.xml", "</IOLIST>", "<Item Name=\"Exposure\" SVID=\"1006\" Port=\"104\" Length=\"1\" Type=\"Exposure\" Scale=\"1\" Round=\"1\" /></IOLIST>")
+            .Edit("id_table/EventLayout.xml", "</VIDs>\n  <RPTs>", "<VID ID=\"1006\" Name=\"Exposure\" Unit=\"\" KGS_TYPE=\"F4\" /></VIDs>\n  <RPTs>"))
+        {
+        }
+    }
+
     /// <summary>PLC jobs: IOLIST values, EVENT words, ALARMLIST words, the local/remote word 12100
     /// and the lock word, played by writing the PLC memory file.</summary>
-    public class PlcTests : IClassFixture<ProgramFixture>
+    public class PlcTests : IClassFixture<PlcFixture>
     {
         private const int LockWord = 910;
         private const int LocalRemoteWord = 12100;
         private readonly Adaptor cv_Adaptor;
 
-        public PlcTests(ProgramFixture m_Fixture)
+        public PlcTests(PlcFixture m_Fixture)
         {
             cv_Adaptor = m_Fixture.Adaptor;
         }
@@ -52,16 +62,18 @@ namespace SecsAdaptor.Tests
         {
             Host host = cv_Adaptor.OnlineHost();
             Set(301, 0);
-            // Temperature D(1) 1234, Counter D(2) low word first, Pressure S scale 100 round 1.
-            Set(100, 1234, 101, 2, 102, 1, 103, 1000);
+            // Temperature D(1) 1234, Counter D(2) low word first, Pressure S scale 100 round 1,
+            // Exposure 0..65535 onto -100..100 (scale 1, round 1).
+            Set(104, 49151, 100, 1234, 101, 2, 102, 1, 103, 1000);
             KSecsItem values = null;
             Assert.True(Adaptor.WaitUntil(() =>
             {
-                values = host.Send(1, 3, Item.L(Item.U4(1001), Item.U4(1002), Item.U4(1003))).RootItem;
+                values = host.Send(1, 3, Item.L(Item.U4(1001), Item.U4(1002), Item.U4(1003), Item.U4(1006))).RootItem;
                 return values.Items[0].AsI4 == 1234;
             }));
             Assert.Equal(65538u, values.Items[1].AsU4);
             Assert.Equal(1.5, values.Items[2].AsF4, 3);
+            Assert.Equal(50.0, values.Items[3].AsF4, 3);
 
             host.ClearPrimaries();
             Set(301, 1);

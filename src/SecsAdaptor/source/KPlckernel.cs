@@ -1434,9 +1434,9 @@ namespace SecsAdaptor.source
         //ERROR POS
         public void DoCheckPLC_ErrorCountValue()
         {
-            if (EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epProcessing && EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.eqContinueProcessing && EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epDEV4Processing && EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epOCAPProcessing
-            && EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.eqRollerTest && EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epContinueDEV4Processing 
-                && EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epProcessingNG)
+            if (EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epProcessing || EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.eqContinueProcessing || EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epDEV4Processing || EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epOCAPProcessing
+            || EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.eqRollerTest || EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epContinueDEV4Processing 
+                || EqBase.g_EqBase.EQProcess == EqBase.KEQProcess.epProcessingNG)
             {
                 return;
             }
@@ -1705,6 +1705,7 @@ namespace SecsAdaptor.source
                             <RECIPENO KGS_TYPE=""A""></RECIPENO>
                             <NAME KGS_TYPE=""A""></NAME>
                             <VALUE KGS_TYPE=""A""></VALUE>
+                            <DES KGS_TYPE=""A""></DES>
                         </Event>
                     </Message>";
                         m_message.ItemsByName["RECIPENO"].AsString = "0";
@@ -1747,6 +1748,7 @@ namespace SecsAdaptor.source
                             <RECIPENO KGS_TYPE=""A""></RECIPENO>
                             <NAME KGS_TYPE=""A""></NAME>
                             <VALUE KGS_TYPE=""A""></VALUE>
+                            <DES KGS_TYPE=""A""></DES>
                         </Event>
                     </Message>";
                         m_message.ItemsByName["RECIPENO"].AsString = "0";
@@ -2112,7 +2114,7 @@ namespace SecsAdaptor.source
                         {
                             if (hex_value != "0")
                             {
-                                barcode_value = barcode_value + SysUtils.HexToInt("00" + hex_value.Substring(0, 2)) + " ";
+                                barcode_value = barcode_value + SysUtils.HexToInt("00" + hex_value) + " ";
                             }
                             break;
                         }
@@ -2182,7 +2184,7 @@ namespace SecsAdaptor.source
                     // is 4294967295 - 4294967290 + 5 = 10.
                     delta_value = 4294967295 - m_obj.long_buffer + sum_value;
                 }
-                else if (delta_value > 10000)
+                if (delta_value > 10000)
                 {
                     delta_value = 0;
                 }
@@ -2331,7 +2333,7 @@ namespace SecsAdaptor.source
                 double temp_value = sum_value * player * 200;
                 temp_value = (temp_value / 65535) - 100;
                 temp_value = Math.Round(temp_value, m_obj.Round);
-                value = sum_value.ToString();
+                value = temp_value.ToString();
             }
             string cv_value = SysUtils.Trim(value);
             return cv_value;
@@ -2634,6 +2636,7 @@ namespace SecsAdaptor.source
                     else
                     {
                         cv_IoDevice.SetPortValue(pair.Value.MIO_port, SysUtils.StrToInt(pair.Value.Value));
+                        cv_IoDevice.SetPortValue(pair.Value.MIO_port + 1, 0);
                     }
                 }
                 else
@@ -2667,6 +2670,7 @@ namespace SecsAdaptor.source
                     else
                     {
                         cv_IoDevice.SetPortValue(pair.Value.MIO_port, SysUtils.StrToInt(pair.Value.Value));
+                        cv_IoDevice.SetPortValue(pair.Value.MIO_port + 1, 0);
                     }
                 }
                 else
