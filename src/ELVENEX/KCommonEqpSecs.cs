@@ -111,17 +111,6 @@ namespace ELVENEX
         {
             WriteLog(KgsCommon.SysUtils.Now().LongDateTimeString());
             WriteLog("Received : S" + m_Message.Stream + "F" + m_Message.Function + ":" + m_SmlTag);
-            if (cv_SecsPrimaryMessageHandlerFunction.ContainsKey(m_SmlTag) == true)
-            {
-                OnSecsHandlerFunction FunctionHandler = cv_SecsPrimaryMessageHandlerFunction[m_SmlTag];
-                if (FunctionHandler != null)
-                {
-                    FunctionHandler(m_Transaction, m_Message, m_SmlTag);
-                }
-            }
-            else
-            {
-            }
             WriteLog("");
             System.GC.Collect();
 
@@ -129,8 +118,8 @@ namespace ELVENEX
             WriteMessageLog("Received : S" + m_Message.Stream + "F" + m_Message.Function + ":" + m_SmlTag);
             m_Message.TextByStrings.ForEach(WriteMessageLog);
 
-            // The handler runs before the transaction is recorded, so a handler that replies at
-            // once finds nothing to remove, and the entry stays until the sweep.
+            // The transaction is recorded before the handler runs, so a handler that replies at
+            // once removes it again.
             OpenTransactionData TData = new OpenTransactionData();
             TData.Ticket = m_Transaction.Ticket;
             TData.Transaction = m_Transaction;
@@ -152,6 +141,17 @@ namespace ELVENEX
             finally
             {
                 cv_Cs.Leave();
+            }
+            if (cv_SecsPrimaryMessageHandlerFunction.ContainsKey(m_SmlTag) == true)
+            {
+                OnSecsHandlerFunction FunctionHandler = cv_SecsPrimaryMessageHandlerFunction[m_SmlTag];
+                if (FunctionHandler != null)
+                {
+                    FunctionHandler(m_Transaction, m_Message, m_SmlTag);
+                }
+            }
+            else
+            {
             }
             // Automation 인터페이스를 통해서 시스템에게 전달되어야 하는 메시지라면 OnAppEvent 이벤트를 발생시킨다.
             if (m_IsDefined == true)

@@ -467,9 +467,8 @@ namespace SecsAdaptor
                 //Status Variable NameList Request
                 List<uint> SvidList = new List<uint>();
                 int j;
-                // An empty request list means every known SVID. The reply root is sized to the
-                // request count, so with an empty request that size is 0 while all entries are
-                // written below.
+                // An empty request list means every known SVID, and the reply root is sized to
+                // the entries written below.
                 int l = m_Message.RootItem.ItemNumber;
                 for (j = 0; j < l; j++)
                 {
@@ -478,7 +477,7 @@ namespace SecsAdaptor
 
                 m_Transaction.Secondary = LoadMessage("S1F12");
                 KSecsItem SIList = m_Transaction.Secondary.RootItem.ItemsByName["SV_INFO"];
-                m_Transaction.Secondary.RootItem.ItemNumber = l;
+                m_Transaction.Secondary.RootItem.ItemNumber = l == 0 ? cv_StatusVariableNameMap.Count : l;
                 j = 0;
                 string svName;
                 string svUnit;
@@ -677,6 +676,7 @@ namespace SecsAdaptor
                 {
                     KSecsItem item = new KSecsItem();
                     item.ItemType = KSecsItemType.List;
+                    item.ItemNumber = 2;
                     item.Items[0].AsString = kv.Key;
                     item.Items[1].AsByte = (Byte)kv.Value;
                     paramListItem.Items[i] = item;
@@ -841,15 +841,16 @@ namespace SecsAdaptor
 
                 foreach (KSecsItem SI in ls)
                 {
-                    // An item with more than one text value is copied into the VID template list.
-                    // Scalar items are sent as strings with embedded NUL characters removed.
+                    // An item with more than one text value is copied into the VID template list,
+                    // and a copy of that list is sent. Scalar items are sent as strings with
+                    // embedded NUL characters removed.
                     if (SI.TextByStrings.Count > 1)
                     {
                         for (int m2 = 0; m2 < SI.ItemNumber; m2++)
                         {
                             ksiSvidList.Items[m2].AsString = SI.Items[m2].AsString;
                         }
-                        ksi.Items[k] = ksiSvidList;
+                        ksi.Items[k] = ksiSvidList.Clone();
                         ksiSvidList.Clear();
                     }
                     else
@@ -1216,6 +1217,10 @@ namespace SecsAdaptor
         public void Send_S2F30(uint m_Ticket,List<uint> m_ECidList)
         {
             KSecsTransaction t = GetOpenTransactionByTicket(m_Ticket);
+            if (t == null)
+            {
+                return;
+            }
 
             t.Secondary = LoadMessage("S2F30");
 
@@ -1226,6 +1231,7 @@ namespace SecsAdaptor
                 int i = 0;
                 List<List<string>> dsEcidTable = new List<List<string>>();
                 dsEcidTable = EqBase.g_EqBase.GetECIDBodyToList(m_ECidList);
+                dataItem.ItemNumber = dsEcidTable.Count;
 
                 foreach (List<string> ls in dsEcidTable)
                 {
@@ -1621,9 +1627,9 @@ namespace SecsAdaptor
                 int fileCount = strFileList.Count;
                 if (fileCount > 0)
                 {
-                    // Root is sized to one RECIPE slot per file before filling. The same template
-                    // item is reused and assigned into each slot, with its PPID set to the file
-                    // name and its PPBODY set to the raw file bytes.
+                    // Root is sized to one RECIPE slot per file before filling. Each slot gets its
+                    // own copy of the template item, with its PPID set to the file name and its
+                    // PPBODY set to the raw file bytes.
                     Root.ItemNumber = fileCount;
                     int i = 0;
 
@@ -1632,7 +1638,7 @@ namespace SecsAdaptor
                         readFile = filePath + "\\" + fileName;
                         KMem.Clear();
                         KMem.LoadFromFile(readFile);
-                        childRecipeItem = recipeItem;
+                        childRecipeItem = recipeItem.Clone();
                         childRecipeItem.ItemsByName["PPID"].AsString = fileName;
                         childRecipeItem.ItemsByName["PPBODY"].SetRawData(KMem.GetBuffer(), KMem.Size);
                         Root.Items[i] = childRecipeItem;
@@ -1990,7 +1996,7 @@ namespace SecsAdaptor
                     return;
                 }
 
-                foreach (KeyValuePair<uint, TraceCommand> kv in cv_TraceCommandMap)
+                foreach (KeyValuePair<uint, TraceCommand> kv in new Dictionary<uint, TraceCommand>(cv_TraceCommandMap))
                 {
                     TraceCommand tc = kv.Value;
                     lDiff = tc.GetDiffTime();
@@ -2049,9 +2055,7 @@ namespace SecsAdaptor
                     }
                     else
                     {
-                        // Stopped traces are removed during the enumeration of the same
-                        // dictionary. Any exception this throws is swallowed by the catch below,
-                        // so the rest of this pass is skipped.
+                        // Stopped traces are removed from the map; the pass goes on over its copy.
                         cv_TraceCommandMap.Remove(tc.TraceId);
                     }
                 }

@@ -210,6 +210,7 @@ namespace SecsAdaptor.Tests
             KSecsItem info = host.Send(2, 29, Item.L(Item.U4(30001))).RootItem.Items[0];
             Assert.Equal(30001u, info.Items[0].AsU4);
             Assert.Equal(new[] { "ConveyorSpeed", "10", "300", "150", "mm/s" }, Enumerable.Range(1, 5).Select(i => info.Items[i].AsString.Trim()));
+            Assert.Equal(0, host.Send(2, 29, Item.L(Item.U4(30099))).RootItem.ItemNumber);
         }
 
         [Fact]
