@@ -409,11 +409,11 @@ namespace SecsAdaptor.Tests
                         lock (cv_Received)
                             cv_Received.Append(Encoding.ASCII.GetString(buffer, 0, n));
                     }
-                    cv_Closed = true;
                 }
                 catch (Exception)
                 {
                 }
+                cv_Closed = true;
             });
             reader.IsBackground = true;
             reader.Start();
