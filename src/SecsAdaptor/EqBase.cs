@@ -899,13 +899,12 @@ namespace SecsAdaptor
                         KMemoryStream ms = new KMemoryStream();
                         ms.Write(m_Message.ItemsByName["Binary"].GetRawData(), m_Message.ItemsByName["Binary"].ItemNumber);
                         KSecsMessage secsmsg = SysUtils.LoadSecsMessageFromMemoryStream(ms);
-                        KSecsMessage obj = secsmsg;
-                        if (obj.RootItem.ItemType == KSecsItemType.stLIST)
+                        if (secsmsg.RootItem.ItemType == KSecsItemType.stLIST)
                         {
                             List<uint> m_svidList = new List<uint>();
-                            for (int i = 0; i < obj.RootItem.ItemNumber; i++)
+                            for (int i = 0; i < secsmsg.RootItem.ItemNumber; i++)
                             {
-                                m_svidList.Add(obj.RootItem.Items[i].AsU4);
+                                m_svidList.Add(secsmsg.RootItem.Items[i].AsU4);
                             }
                             if (m_svidList.Count == 0)
                             {
@@ -1104,13 +1103,12 @@ namespace SecsAdaptor
                         KMemoryStream ms = new KMemoryStream();
                         ms.Write(m_Message.ItemsByName["Binary"].GetRawData(), m_Message.ItemsByName["Binary"].ItemNumber);
                         KSecsMessage secsmsg = SysUtils.LoadSecsMessageFromMemoryStream(ms);
-                        KSecsMessage obj = secsmsg;
-                        if (obj.RootItem.ItemType == KSecsItemType.stLIST)
+                        if (secsmsg.RootItem.ItemType == KSecsItemType.stLIST)
                         {
                             List<uint> m_ecidList = new List<uint>();
-                            for (int i = 0; i < obj.RootItem.ItemNumber; i++)
+                            for (int i = 0; i < secsmsg.RootItem.ItemNumber; i++)
                             {
-                                m_ecidList.Add(obj.RootItem.Items[i].AsU4);
+                                m_ecidList.Add(secsmsg.RootItem.Items[i].AsU4);
                             }
 
                             if (m_ecidList.Count == 0)
@@ -1157,7 +1155,6 @@ namespace SecsAdaptor
                             for (int cmdindex = 0; cmdindex < formattedProcessProgramDatalen; cmdindex++)
                             {
                                 count++;
-                                KEqKernel.FormatedRecipeParam procmd = new KEqKernel.FormatedRecipeParam();
                                 KSecsItem processcmd = formattedProcessProgramDatas.Items[cmdindex];
                                 uint ecid = processcmd.ItemsByName["ECID"].AsU4;
                                 string ecv = SysUtils.Trim(processcmd.ItemsByName["ECV"].AsString);
@@ -1206,13 +1203,12 @@ namespace SecsAdaptor
                         KMemoryStream ms = new KMemoryStream();
                         ms.Write(m_Message.ItemsByName["Binary"].GetRawData(), m_Message.ItemsByName["Binary"].ItemNumber);
                         KSecsMessage secsmsg = SysUtils.LoadSecsMessageFromMemoryStream(ms);
-                        KSecsMessage obj = secsmsg;
-                        if (obj.RootItem.ItemType == KSecsItemType.stLIST)
+                        if (secsmsg.RootItem.ItemType == KSecsItemType.stLIST)
                         {
                             List<uint> m_ecidList = new List<uint>();
-                            for (int i = 0; i < obj.RootItem.ItemNumber; i++)
+                            for (int i = 0; i < secsmsg.RootItem.ItemNumber; i++)
                             {
-                                m_ecidList.Add(obj.RootItem.Items[i].AsU4);
+                                m_ecidList.Add(secsmsg.RootItem.Items[i].AsU4);
                             }
                             if (m_ecidList.Count == 0)
                             {
@@ -1778,7 +1774,6 @@ namespace SecsAdaptor
                             ccid = false;
                             if (svid2value.ContainsKey(2013) && svid2value.ContainsKey(2014))
                             {
-                                string xx = svid2value[2013];
                                 string pp = svid2value[2014];
                                 string pa = String.Empty;
                                 aWBTools.aWBTools aa = new aWBTools.aWBTools();
@@ -2458,9 +2453,7 @@ namespace SecsAdaptor
         }
         public bool GetSECSConnect()
         {
-            bool ret = false;
-            ret = cv_SecsKernel.IsConnected;
-            return ret;
+            return cv_SecsKernel.IsConnected;
         }
         public bool GetPLCConnect()
         {
@@ -2873,9 +2866,7 @@ namespace SecsAdaptor
         }
         public string GetPlcObjValue(KPlckernel.PlcObj m_obj)
         {
-            string ret = "";
-            ret = cv_Plckernel.GetPlcObjValue(m_obj);
-            return ret;
+            return cv_Plckernel.GetPlcObjValue(m_obj);
         }
         public void PLCKernelWriteLog(string m_str)
         {
