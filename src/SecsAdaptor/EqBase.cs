@@ -1147,23 +1147,23 @@ namespace SecsAdaptor
                         KSecsMessage secsmsg = SysUtils.LoadSecsMessageFromMemoryStream(ms);
                         if (secsmsg.RootItem.ItemType == KSecsItemType.stLIST)
                         {
-                            KSecsItem formattedProcessProgramDatas = secsmsg.RootItem.ItemsByName["LISTs"];
-                            int formattedProcessProgramDatalen = formattedProcessProgramDatas.ItemNumber;
+                            KSecsItem ecidValues = secsmsg.RootItem.ItemsByName["LISTs"];
+                            int ecidValueCount = ecidValues.ItemNumber;
                             int count = 0;
                             string sendstr = "";
-                            int executefail = 0;
-                            for (int cmdindex = 0; cmdindex < formattedProcessProgramDatalen; cmdindex++)
+                            int ecidCount = 0;
+                            for (int ecidindex = 0; ecidindex < ecidValueCount; ecidindex++)
                             {
                                 count++;
-                                KSecsItem processcmd = formattedProcessProgramDatas.Items[cmdindex];
-                                uint ecid = processcmd.ItemsByName["ECID"].AsU4;
-                                string ecv = SysUtils.Trim(processcmd.ItemsByName["ECV"].AsString);
+                                KSecsItem ecidValue = ecidValues.Items[ecidindex];
+                                uint ecid = ecidValue.ItemsByName["ECID"].AsU4;
+                                string ecv = SysUtils.Trim(ecidValue.ItemsByName["ECV"].AsString);
                                 foreach (KeyValuePair<string, PlcObj> item in cv_Plckernel.cv_ECID)
                                 {
                                     if (item.Value.Svid == ecid)
                                     {
                                         count--;
-                                        executefail++;
+                                        ecidCount++;
                                         sendstr = sendstr + item.Value.Sokit_adress.PadRight(5, ' ') + ecv.PadRight(6, ' ');
                                         break;
                                     }
@@ -1171,7 +1171,7 @@ namespace SecsAdaptor
                             }
                             if (count == 0)
                             {
-                                sendstr = executefail.ToString().PadRight(3, ' ') + sendstr;
+                                sendstr = ecidCount.ToString().PadRight(3, ' ') + sendstr;
                                 SendMessage("@QECID," + sendstr + "," + tick + ",");
                             }
                             else
@@ -1608,12 +1608,12 @@ namespace SecsAdaptor
                         List<KSecsKernel.AlarmData> newAlarmIn = new List<KSecsKernel.AlarmData>();
                         if (alarmIdList.Count == 0)
                         {
-                            foreach (KeyValuePair<string, AlarmClass> itemy in cv_AlarmText)
+                            foreach (KeyValuePair<string, AlarmClass> alarm in cv_AlarmText)
                             {
                                 KSecsKernel.AlarmData item = new KSecsKernel.AlarmData();
-                                item.Enabled = itemy.Value.Enable != 0;
-                                item.AlarmId = itemy.Value.ID;
-                                item.AlarmText = itemy.Value.Message;
+                                item.Enabled = alarm.Value.Enable != 0;
+                                item.AlarmId = alarm.Value.ID;
+                                item.AlarmText = alarm.Value.Message;
                                 newAlarmIn.Add(item);
                             }
                         }
@@ -1621,13 +1621,13 @@ namespace SecsAdaptor
                         {
                             foreach (uint item2 in alarmIdList)
                             {
-                                string ab4 = "ALARM" + item2;
-                                if (cv_AlarmText.ContainsKey(ab4))
+                                string alarmName = "ALARM" + item2;
+                                if (cv_AlarmText.ContainsKey(alarmName))
                                 {
                                     KSecsKernel.AlarmData item = new KSecsKernel.AlarmData();
-                                    item.Enabled = cv_AlarmText[ab4].Enable != 0;
-                                    item.AlarmId = cv_AlarmText[ab4].ID;
-                                    item.AlarmText = cv_AlarmText[ab4].Message;
+                                    item.Enabled = cv_AlarmText[alarmName].Enable != 0;
+                                    item.AlarmId = cv_AlarmText[alarmName].ID;
+                                    item.AlarmText = cv_AlarmText[alarmName].Message;
                                     newAlarmIn.Add(item);
                                 }
                             }
@@ -1651,14 +1651,14 @@ namespace SecsAdaptor
                     objEvent.Message = m_Message;
                     objEvent.StartTime = GetTickCount();
                     List<KSecsKernel.AlarmData> newAlarmIn = new List<KSecsKernel.AlarmData>();
-                    foreach (KeyValuePair<string, AlarmClass> itemy in cv_AlarmText)
+                    foreach (KeyValuePair<string, AlarmClass> alarm in cv_AlarmText)
                     {
-                        if (itemy.Value.Enable == 1)
+                        if (alarm.Value.Enable == 1)
                         {
                             KSecsKernel.AlarmData item = new KSecsKernel.AlarmData();
-                            item.Enabled = itemy.Value.Enable != 0;
-                            item.AlarmId = itemy.Value.ID;
-                            item.AlarmText = itemy.Value.Message;
+                            item.Enabled = alarm.Value.Enable != 0;
+                            item.AlarmId = alarm.Value.ID;
+                            item.AlarmText = alarm.Value.Message;
                             newAlarmIn.Add(item);
                         }
                     }
@@ -1764,23 +1764,23 @@ namespace SecsAdaptor
                     {
                         svid2value[SysUtils.StrToUInt(svList.Items[svIdx].ItemsByName["SVID"].AsString)] = svList.Items[svIdx].ItemsByName["Value"].AsString;
                     }
-                    bool ccid = true;
+                    bool sendReport = true;
                     switch (ceid)
                     {
                         case 6:
                         case 7:
                         case 12:
                         case 13:
-                            ccid = false;
+                            sendReport = false;
                             if (svid2value.ContainsKey(2013) && svid2value.ContainsKey(2014))
                             {
-                                string pp = svid2value[2014];
-                                string pa = String.Empty;
-                                aWBTools.aWBTools aa = new aWBTools.aWBTools();
-                                if (aa.encryption(pp, ref pa))
+                                string password = svid2value[2014];
+                                string encrypted = String.Empty;
+                                aWBTools.aWBTools tools = new aWBTools.aWBTools();
+                                if (tools.encryption(password, ref encrypted))
                                 {
-                                    svid2value[2014] = pa;
-                                    ccid = true;
+                                    svid2value[2014] = encrypted;
+                                    sendReport = true;
                                 }
                                 else
                                 {
@@ -1797,12 +1797,12 @@ namespace SecsAdaptor
                             }
                             break;
                         default:
-                            ccid = true;
+                            sendReport = true;
                             break;
 
 
                     }
-                    if (ccid)
+                    if (sendReport)
                     {
                         SendS6F11_EventReport(ceid);
                     }
