@@ -989,20 +989,13 @@ namespace SecsAdaptor.source
             // Speed thresholds come from the module INI, with the built-in defaults shown when a
             // key is absent.
             KIniFile alarm_Settings = new KIniFile(Common.PATHNAME_MODULE_INI);
-           string m_sp15 = alarm_Settings.ReadString("SPEED", "SP15", "1.5");
-           string m_sp17 = alarm_Settings.ReadString("SPEED", "SP17", "1.7");
-           string m_sp19 = alarm_Settings.ReadString("SPEED", "SP19", "1.9");
-           string m_sp20 = alarm_Settings.ReadString("SPEED", "SP20", "2");
-           string m_sp21 = alarm_Settings.ReadString("SPEED", "SP21", "2.1");
-           string m_sp22 = alarm_Settings.ReadString("SPEED", "SP22", "2.2");
-           string m_sp24 = alarm_Settings.ReadString("SPEED", "SP24", "2.4");
-            sp15 = m_sp15;
-            sp17 = m_sp17;
-            sp19 = m_sp19;
-            sp20 = m_sp20;
-            sp21 = m_sp21;
-            sp22 = m_sp22;
-            sp24 = m_sp24;
+            sp15 = alarm_Settings.ReadString("SPEED", "SP15", "1.5");
+            sp17 = alarm_Settings.ReadString("SPEED", "SP17", "1.7");
+            sp19 = alarm_Settings.ReadString("SPEED", "SP19", "1.9");
+            sp20 = alarm_Settings.ReadString("SPEED", "SP20", "2");
+            sp21 = alarm_Settings.ReadString("SPEED", "SP21", "2.1");
+            sp22 = alarm_Settings.ReadString("SPEED", "SP22", "2.2");
+            sp24 = alarm_Settings.ReadString("SPEED", "SP24", "2.4");
         }
 
 
@@ -1774,7 +1767,7 @@ namespace SecsAdaptor.source
 
             // The old and new sums of the ink weight signals are compared. The new sum is reported
             // only when the total changes, not when an individual weight changes.
-            double sum = (double)0;
+            double sum = 0;
             double sum2 = 0;
             foreach (PlcObj cv_Obj in cv_InkWeight)
             {
@@ -2015,8 +2008,7 @@ namespace SecsAdaptor.source
             //取得 IO port的回覆值
             if (m_obj.Type == "A")
             {
-                    string return_value = cv_IoDevice.GetBinaryLengthData(m_obj.MIO_port, m_obj.length);
-                    value = return_value;
+                    value = cv_IoDevice.GetBinaryLengthData(m_obj.MIO_port, m_obj.length);
             }
             else if (m_obj.Type == "MD")
             {
@@ -2320,7 +2312,7 @@ namespace SecsAdaptor.source
             }
             else if (m_obj.Type == "Exposure")
             {
-                double player = m_obj.scale;
+                double m_scale = m_obj.scale;
                 int len = m_obj.length;
                 int sum_value = 0;
                 int address = 0;
@@ -2330,31 +2322,30 @@ namespace SecsAdaptor.source
                     sum_value = sum_value + (return_value << (16 * i));
                     address = address + 1;
                 }
-                double temp_value = sum_value * player * 200;
+                double temp_value = sum_value * m_scale * 200;
                 temp_value = (temp_value / 65535) - 100;
                 temp_value = Math.Round(temp_value, m_obj.Round);
                 value = temp_value.ToString();
             }
-            string cv_value = SysUtils.Trim(value);
-            return cv_value;
+            return SysUtils.Trim(value);
         }
         //SetLock
         public void SetPLCLock(bool m_check)
         {
-            int lockport = 0;
+            int lockValue = 0;
             if (m_check)
             {
-                lockport = 1;
+                lockValue = 1;
             }
             else
             {
-                lockport = 0;
+                lockValue = 0;
             }
             // The current lock word is read only for the log line. The write below goes ahead
             // whatever that value is.
             int valueplc = cv_IoDevice.GetPortValue(cv_PLCLock.MIO_port);
-            WriteMessageLog("鎖機訊號:" + valueplc + " > " + lockport);
-            cv_IoDevice.SetPortValue(cv_PLCLock.MIO_port, lockport);
+            WriteMessageLog("鎖機訊號:" + valueplc + " > " + lockValue);
+            cv_IoDevice.SetPortValue(cv_PLCLock.MIO_port, lockValue);
         }
         //確認連線狀況
         public bool GetPLCConnect()
@@ -2409,10 +2400,10 @@ namespace SecsAdaptor.source
 
             // The input is a space-separated list of decimal byte codes. Only codes from 0 to 255
             // become ASCII characters, and others are skipped.
-            int revalue = asciiCode.Trim().Split(' ').Length;
+            int codeCount = asciiCode.Trim().Split(' ').Length;
 
             string str = "";
-            for (int i = 0; i < revalue; i++)
+            for (int i = 0; i < codeCount; i++)
             {
                 // A token that is not numeric makes Convert.ToInt32 throw, and the exception
                 // propagates to the caller.
@@ -2694,12 +2685,9 @@ namespace SecsAdaptor.source
             KIniFile testcheck = new KIniFile(Common.PATHNAME_MODULE_INI);
             // COUNTPOS/POS chooses the count-reporting mode used by the count checks. The default
             // "0" means single-counter mode.
-            string test_check = testcheck.ReadString("COUNTPOS", "POS", "0");
-            CV_POS = test_check;
-            string test_First2 = testcheck.ReadString("First2", "ON/OFF", "0");
-            string test_POS = testcheck.ReadString("First2", "POS", "0");
-            CV_First2 = test_First2;
-            cv_First2Pos = SysUtils.StrToInt(test_POS);
+            CV_POS = testcheck.ReadString("COUNTPOS", "POS", "0");
+            CV_First2 = testcheck.ReadString("First2", "ON/OFF", "0");
+            cv_First2Pos = SysUtils.StrToInt(testcheck.ReadString("First2", "POS", "0"));
         }
         public void CheckPLCLockValue() 
         {
@@ -2735,7 +2723,7 @@ namespace SecsAdaptor.source
                 files.Add(new FileTimeInfo
                 {
                     FileName = m_info.FullName,
-                    FileWriteTime = (DateTime)m_info.LastWriteTime
+                    FileWriteTime = m_info.LastWriteTime
                 });
             }
             var mfile = files.OrderBy(x => x.FileWriteTime);
@@ -2746,7 +2734,7 @@ namespace SecsAdaptor.source
         FileSystemWatcher _watch = new FileSystemWatcher();
         FileSystemWatcher _watch2 = new FileSystemWatcher();
 
-        public int xx = 0;
+        public int errorDevice = 0;
         public int falsecount = 0;
         public bool GetMemoryIoConnect()
         {
@@ -2755,10 +2743,10 @@ namespace SecsAdaptor.source
             // capped at 11 and resets on the first clean call.
             for(int i=0;i<10;i++)
             {
-                int myint = cv_IoDevice.GetDeviceErrorCode(i);
-                if(myint!=0)
+                int errorCode = cv_IoDevice.GetDeviceErrorCode(i);
+                if(errorCode!=0)
                 {
-                    xx = i;
+                    errorDevice = i;
                     falsecount++;
                     if(falsecount>10)
                     {
@@ -2802,8 +2790,7 @@ namespace SecsAdaptor.source
             // happens.
             if (cv_PPSelectON.ContainsKey("PP-SELECT_ON"))
             {
-                int index = cv_PPSelectON["PP-SELECT_ON"].MIO_port;
-                cv_IoDevice.SetPortValue(index, 1);
+                cv_IoDevice.SetPortValue(cv_PPSelectON["PP-SELECT_ON"].MIO_port, 1);
             }
         }
     }
