@@ -43,8 +43,8 @@ namespace SecsAdaptor
 
             // The counter starts at a random point rather than zero. Ticks from this run are then
             // unlikely to match ticks left over from an earlier run of the adaptor.
-            Random rule = new Random();
-            cv_Serial = (uint)rule.Next();
+            Random ser = new Random();
+            cv_Serial = (uint)ser.Next();
 
             cv_SingleEventBus = new KSingleEventBus();
             // The bus settings are loaded and then written back to the same section. Any keys the
@@ -123,7 +123,6 @@ namespace SecsAdaptor
             KXmlItem t_XmlItem = m_Message.ItemsByName["SVList"];
             if (t_XmlItem.ItemType == KXmlItemType.xitList)
             {
-                Dictionary<UInt32, string> t_StrDir = new Dictionary<UInt32, string>();
 
                 for (int i = 0; i < t_XmlItem.ItemNumber; i++)
                 {
@@ -166,7 +165,7 @@ namespace SecsAdaptor
         {
             // Every host request gets its own tick from GetSerial. The tick is returned so the
             // caller can pair the equipment's reply with the request that caused it.
-            string t_Tick = SysUtils.ToString((Int64)GetSerial());
+            string t_Tick = SysUtils.ToString(GetSerial());
             KXmlItem t_XmlItem = new KXmlItem();
             t_XmlItem.Text = "<Data><Tick>" + t_Tick + "</Tick></Data>";
             cv_SingleEventBus.SendMessage(cv_ChannelId,
@@ -179,7 +178,7 @@ namespace SecsAdaptor
         //設定EQ為斷線狀態 
         public string Send_HOST_REQUEST_OFF_LINE_MODE()
         {
-            string t_Tick = SysUtils.ToString((Int64)GetSerial());
+            string t_Tick = SysUtils.ToString(GetSerial());
             KXmlItem t_XmlItem = new KXmlItem();
             t_XmlItem.Text = "<Data><Tick>" + t_Tick + "</Tick></Data>";
             cv_SingleEventBus.SendMessage(cv_ChannelId,
@@ -193,7 +192,7 @@ namespace SecsAdaptor
         //狀態變數需求
         public string Send_HOST_REQUEST_STATUS_VARIABLE(List<UInt32> m_SvidList)
         {
-            string t_Tick = SysUtils.ToString((Int64)GetSerial());
+            string t_Tick = SysUtils.ToString(GetSerial());
             KXmlItem t_XmlItem = new KXmlItem();
             t_XmlItem.Text = "<Data><Tick>" + t_Tick + "</Tick><SVIDList><SVID></SVID></SVIDList></Data>";
 
@@ -206,7 +205,7 @@ namespace SecsAdaptor
             foreach (UInt32 t_Svid in m_SvidList)
             {
                 t_ItemSVIDList.Items[t_index].Name = "SVID";
-                t_ItemSVIDList.Items[t_index].AsString = SysUtils.ToString((Int64)t_Svid);
+                t_ItemSVIDList.Items[t_index].AsString = SysUtils.ToString(t_Svid);
                 t_index++;
             }
 
@@ -220,7 +219,7 @@ namespace SecsAdaptor
         //狀態變數資訊需求
         public string Send_HOST_REQUEST_STATUS_VARIABLE_INFO(List<UInt32> m_SvidList)
         {
-            string t_Tick = SysUtils.ToString((Int64)GetSerial());
+            string t_Tick = SysUtils.ToString(GetSerial());
             KXmlItem t_XmlItem = new KXmlItem();
             t_XmlItem.Text = "<Data><Tick>" + t_Tick + "</Tick><SVIDList><SVID></SVID></SVIDList></Data>";
 
@@ -232,7 +231,7 @@ namespace SecsAdaptor
             foreach (UInt32 t_Svid in m_SvidList)
             {
                 t_ItemSVIDList.Items[t_index].Name = "SVID";
-                t_ItemSVIDList.Items[t_index].AsString = SysUtils.ToString((Int64)t_Svid);
+                t_ItemSVIDList.Items[t_index].AsString = SysUtils.ToString(t_Svid);
                 t_index++;
             }
 
@@ -249,7 +248,7 @@ namespace SecsAdaptor
         public string Send_FORMATTED_PROCESS_PROGRAM_SEND(string m_Ppid,
                                                           List<FormatedRecipeParam> m_ProcessCommandList)
         {
-            string t_Tick = SysUtils.ToString((Int64)GetSerial());
+            string t_Tick = SysUtils.ToString(GetSerial());
             //<Data>
             //<Tick>111</Tick><PPID>ss</PPID>
             //<ProcessCommandList>
@@ -301,7 +300,7 @@ namespace SecsAdaptor
         //制程程式上傳
         public string Send_FORMATTED_PROCESS_PROGRAM_REQUEST(string m_Ppid)
         {
-            string t_Tick = SysUtils.ToString((Int64)GetSerial());
+            string t_Tick = SysUtils.ToString(GetSerial());
             KXmlItem t_XmlItem = new KXmlItem();
             t_XmlItem.Text = "<Data><Tick>" + t_Tick + "</Tick><PPID>" + m_Ppid + "</PPID></Data>";
             cv_SingleEventBus.SendMessage(cv_ChannelId, "FORMATTED_PROCESS_PROGRAM_REQUEST", t_XmlItem);
@@ -315,7 +314,7 @@ namespace SecsAdaptor
         public string Send_HOST_COMMAND_SEND(string m_Rcmd,
                                              Dictionary<string, string> m_ParamList)
         {
-            string t_Tick = SysUtils.ToString((Int64)GetSerial());
+            string t_Tick = SysUtils.ToString(GetSerial());
 
             KXmlItem t_XmlItem = new KXmlItem();
             t_XmlItem.Text = "<Data><Tick>" + t_Tick + "</Tick><RCMD>" + m_Rcmd +
@@ -356,11 +355,11 @@ namespace SecsAdaptor
                 t_Type = PROMPT_RESPONSE_MESSAGE;
 
 
-            string t_Tick = SysUtils.ToString((Int64)GetSerial());
+            string t_Tick = SysUtils.ToString(GetSerial());
             KXmlItem t_XmlItem = new KXmlItem();
             t_XmlItem.Text = "<Data><Tick>" + t_Tick +
                              "</Tick><Type>" + SysUtils.ToString(t_Type) +
-                             "</Type><TID>" + SysUtils.ToString((Int64)m_Tid) + "</TID><TEXTLIST><TEXT></TEXT></TEXTLIST></Data>";
+                             "</Type><TID>" + SysUtils.ToString(m_Tid) + "</TID><TEXTLIST><TEXT></TEXT></TEXTLIST></Data>";
 
 
             KXmlItem t_TextList = t_XmlItem.ItemsByName["TEXTLIST"];
@@ -381,7 +380,7 @@ namespace SecsAdaptor
         //警報重設
         public string Send_ENABLE_DISABLE_ALARM_SEND(bool m_EnableFlag, string m_AlarmId)
         {
-            string t_Tick = SysUtils.ToString((Int64)GetSerial());
+            string t_Tick = SysUtils.ToString(GetSerial());
 
             KXmlItem t_XmlItem = new KXmlItem();
             // ALED carries the flag as "1" to enable or "0" to disable. ALID is inserted as given.
@@ -395,7 +394,7 @@ namespace SecsAdaptor
         public string Send_LIST_ALARM_REQUEST(List<UInt32> m_AlarmidList)
         {
             //<Data><Tick>111</Tick><ALIDList><ALID>111</ALID></ALIDList></Data>
-            string t_Tick = SysUtils.ToString((Int64)GetSerial());
+            string t_Tick = SysUtils.ToString(GetSerial());
             KXmlItem t_XmlItem = new KXmlItem();
             t_XmlItem.Text = "<Data><Tick>" + t_Tick + "</Tick><ALIDList><ALID></ALID></ALIDList></Data>";
 
@@ -407,7 +406,7 @@ namespace SecsAdaptor
             foreach (UInt32 t_Alarmid in m_AlarmidList)
             {
                 t_ALIDList.Items[t_index].Name = "ALID";
-                t_ALIDList.Items[t_index].AsString = SysUtils.ToString((Int64)t_Alarmid);
+                t_ALIDList.Items[t_index].AsString = SysUtils.ToString(t_Alarmid);
                 t_index++;
             }
 
@@ -419,7 +418,7 @@ namespace SecsAdaptor
 
         public string Send_LIST_ENABLED_ALARM_REQUEST()
         {
-            string t_Tick = SysUtils.ToString((Int64)GetSerial());
+            string t_Tick = SysUtils.ToString(GetSerial());
             KXmlItem t_XmlItem = new KXmlItem();
             t_XmlItem.Text = "<Data><Tick>" + t_Tick + "</Tick></Data>";
             cv_SingleEventBus.SendMessage(cv_ChannelId, "LIST_ENABLED_ALARM_REQUEST", t_XmlItem);
@@ -496,21 +495,21 @@ namespace SecsAdaptor
                     {
                         KXmlItem t_temp = t_ItemSVIDList.Items[i];
 
-                        PlcObj t_Popup = new PlcObj();
-                        t_Popup.MIO_port = SysUtils.StrToInt(t_temp.Attributes["Port"]);
+                        PlcObj t_PlcObj = new PlcObj();
+                        t_PlcObj.MIO_port = SysUtils.StrToInt(t_temp.Attributes["Port"]);
                         // Missing or non-numeric attributes are converted by the SysUtils helpers
                         // without any checking here.
-                        t_Popup.Plc_adress = SysUtils.StrToInt(t_temp.Attributes["Adress"]);
-                        t_Popup.length = SysUtils.StrToInt(t_temp.Attributes["Length"]);
-                        t_Popup.Unit = t_temp.Attributes["Unit"];
-                        t_Popup.Type = t_temp.Attributes["Type"];
-                        t_Popup.scale = SysUtils.StrToDouble(t_temp.Attributes["Scale"]);
-                        t_Popup.Name = t_temp.Attributes["Name"];
-                        t_Popup.Svid = SysUtils.StrToUInt(t_temp.Attributes["SVID"]);
-                        t_Popup.Round = SysUtils.StrToInt(t_temp.Attributes["Round"]);
+                        t_PlcObj.Plc_adress = SysUtils.StrToInt(t_temp.Attributes["Adress"]);
+                        t_PlcObj.length = SysUtils.StrToInt(t_temp.Attributes["Length"]);
+                        t_PlcObj.Unit = t_temp.Attributes["Unit"];
+                        t_PlcObj.Type = t_temp.Attributes["Type"];
+                        t_PlcObj.scale = SysUtils.StrToDouble(t_temp.Attributes["Scale"]);
+                        t_PlcObj.Name = t_temp.Attributes["Name"];
+                        t_PlcObj.Svid = SysUtils.StrToUInt(t_temp.Attributes["SVID"]);
+                        t_PlcObj.Round = SysUtils.StrToInt(t_temp.Attributes["Round"]);
                         // Entries are keyed by the Name attribute. Dictionary.Add throws on a
                         // repeated Name, so later entries in the list are then not loaded.
-                        cv_SVID.Add(t_Popup.Name, t_Popup);
+                        cv_SVID.Add(t_PlcObj.Name, t_PlcObj);
                     }
 
                 }
@@ -537,19 +536,19 @@ namespace SecsAdaptor
                     {
                         KXmlItem t_temp = t_ItemSVIDList.Items[i];
 
-                        PlcObj t_Popup = new PlcObj();
-                        t_Popup.MIO_port = SysUtils.StrToInt(t_temp.Attributes["Port"]);
-                        t_Popup.Plc_adress = SysUtils.StrToInt(t_temp.Attributes["Adress"]);
-                        t_Popup.length = SysUtils.StrToInt(t_temp.Attributes["Length"]);
-                        t_Popup.Unit = t_temp.Attributes["Unit"];
-                        t_Popup.Type = t_temp.Attributes["Type"];
-                        t_Popup.scale = SysUtils.StrToDouble(t_temp.Attributes["Scale"]);
-                        t_Popup.Name = t_temp.Attributes["Name"];
-                        t_Popup.Svid = SysUtils.StrToUInt(t_temp.Attributes["SVID"]);
-                        t_Popup.Round = SysUtils.StrToInt(t_temp.Attributes["Round"]);
+                        PlcObj t_PlcObj = new PlcObj();
+                        t_PlcObj.MIO_port = SysUtils.StrToInt(t_temp.Attributes["Port"]);
+                        t_PlcObj.Plc_adress = SysUtils.StrToInt(t_temp.Attributes["Adress"]);
+                        t_PlcObj.length = SysUtils.StrToInt(t_temp.Attributes["Length"]);
+                        t_PlcObj.Unit = t_temp.Attributes["Unit"];
+                        t_PlcObj.Type = t_temp.Attributes["Type"];
+                        t_PlcObj.scale = SysUtils.StrToDouble(t_temp.Attributes["Scale"]);
+                        t_PlcObj.Name = t_temp.Attributes["Name"];
+                        t_PlcObj.Svid = SysUtils.StrToUInt(t_temp.Attributes["SVID"]);
+                        t_PlcObj.Round = SysUtils.StrToInt(t_temp.Attributes["Round"]);
                         // A repeated Name here throws the same way, and only the entries added
                         // before it are kept in cv_Second.
-                        cv_Second.Add(t_Popup.Name, t_Popup);
+                        cv_Second.Add(t_PlcObj.Name, t_PlcObj);
                     }
 
                 }

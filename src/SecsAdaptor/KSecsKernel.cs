@@ -432,7 +432,6 @@ namespace SecsAdaptor
                 Xml = "    <EVENT ID=\"" + SysUtils.IntToStr(evt.EventId) + "\" Name=\"" + evt.Name + "\">\r\n";
                 Xml += "        <CEID KGS_TYPE=\"U4\">" + SysUtils.IntToStr(evt.EventId) + "</CEID>\r\n";
                 Xml += "        <RPIDs>\r\n";
-                int rpidCount = evt.RpidList.Count;
                 foreach (uint rpid in evt.RpidList)
                 {
                     Xml += "            <RPID KGS_TYPE=\"U4\">" + SysUtils.IntToStr(rpid) + "</RPID>\r\n";
@@ -819,9 +818,7 @@ namespace SecsAdaptor
             //========================================================================
             int j = 0;
             int k = 0;
-            int iSvidGroup = 0;
             int iSvid = 0;
-            iSvidGroup = m_SvGroup.Count;
 
             KSecsItem ksi = m.RootItem.ItemsByName["SVIDLIST"];
             KSecsItem item = new KSecsItem(ksi.ItemsByName["VID"]);
@@ -905,7 +902,6 @@ namespace SecsAdaptor
                 m.RootItem.Items[1].AsU4 = ceid;
                 KSecsItem repItem = m.RootItem.Items[2];
                 repItem.ItemNumber = 0;
-                int itemCount = dsEvents.Count;
 
                 if (dsEvents.ContainsKey(ceid))
                 {
@@ -951,7 +947,6 @@ namespace SecsAdaptor
                 t.Secondary.RootItem.Items[1].AsU4 = ceid;
                 KSecsItem repItem = t.Secondary.RootItem.Items[2];
                 repItem.ItemNumber = 0;
-                int itemCount = dsEvents.Count;
 
                 if (dsEvents.ContainsKey(ceid))
                 {
@@ -1075,7 +1070,7 @@ namespace SecsAdaptor
         public uint Send_S10F1_TerminalRequest()
         {
             KSecsMessage m = LoadMessage("S10F1");
-            m.RootItem.ItemsByName["TID"].AsByte = (Byte)(0);
+            m.RootItem.ItemsByName["TID"].AsByte = 0;
             m.RootItem.ItemsByName["TEXT"].AsString = "S10F1 TEST";
             return SendPrimary(m);
         }
