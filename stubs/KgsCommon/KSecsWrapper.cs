@@ -603,21 +603,20 @@ namespace KgsCommon
         {
             switch (m_SType)
             {
-                case 1: return "Select.req";
-                case 2: return "Select.rsp";
+                case cv_SelectReq: return "Select.req";
+                case cv_SelectRsp: return "Select.rsp";
                 case 3: return "Deselect.req";
                 case 4: return "Deselect.rsp";
-                case 5: return "Linktest.req";
-                case 6: return "Linktest.rsp";
-                case 7: return "Reject.req";
-                case 9: return "Separate.req";
+                case cv_LinktestReq: return "Linktest.req";
+                case cv_LinktestRsp: return "Linktest.rsp";
+                case cv_RejectReq: return "Reject.req";
+                case cv_SeparateReq: return "Separate.req";
                 default: return "SType " + m_SType;
             }
         }
 
         private void HandleFrame(Session m_Session, byte[] m_Frame)
         {
-            byte b2 = m_Frame[2];
             byte b3 = m_Frame[3];
             byte pType = m_Frame[4];
             byte sType = m_Frame[5];
