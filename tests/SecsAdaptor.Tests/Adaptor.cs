@@ -20,6 +20,9 @@ namespace SecsAdaptor.Tests
     /// </summary>
     public class Adaptor : IDisposable
     {
+        /// <summary>The PLC words of the lock signal and of the local (0) / remote (1) flag.</summary>
+        public const int LockWord = 910;
+        public const int LocalRemoteWord = 12100;
         public static readonly string RepoRoot = FindRepoRoot();
         public readonly string Root = Path.Combine(Path.GetTempPath(), "secsadaptor-" + Guid.NewGuid().ToString("N"));
         public readonly int HsmsPort = FreePort();

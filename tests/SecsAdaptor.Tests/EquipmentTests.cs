@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SecsAdaptor.Tests
 {
-    /// <summary>Equipment jobs: the equipment PC link, remote commands, equipment constants and
+    /// <summary>The equipment side: the equipment PC link, remote commands, equipment constants and
     /// the equipment program's event bus.</summary>
     public class EquipmentTests : IClassFixture<ProgramFixture>
     {
@@ -141,10 +141,10 @@ namespace SecsAdaptor.Tests
 
             Assert.Equal(0, Ack(host.Send(2, 41, Command("LOCAL"))));
             Assert.Equal(4u, host.WaitEvent(2).RootItem.Items[2].Items[0].Items[1].Items[0].AsU4);
-            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(12100) == 0));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(Adaptor.LocalRemoteWord) == 0));
             Assert.Equal(0, Ack(host.Send(2, 41, Command("REMOTE"))));
             Assert.Equal(5u, host.WaitEvent(3).RootItem.Items[2].Items[0].Items[1].Items[0].AsU4);
-            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(12100) == 1));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(Adaptor.LocalRemoteWord) == 1));
         }
 
         [Fact]

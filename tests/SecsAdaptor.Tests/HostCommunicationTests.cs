@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SecsAdaptor.Tests
 {
-    /// <summary>Host jobs: communication, online/offline, status variables, time, loopback,
+    /// <summary>Host communication, online/offline, status variables, time, loopback,
     /// terminal messages.</summary>
     public class HostCommunicationTests : IClassFixture<ProgramFixture>
     {

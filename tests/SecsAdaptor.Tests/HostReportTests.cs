@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SecsAdaptor.Tests
 {
-    /// <summary>Host jobs: report and event definitions, event reports, trace, equipment
+    /// <summary>Report and event definitions, event reports, trace, equipment
     /// constants, alarms.</summary>
     public class HostReportTests : IClassFixture<ProgramFixture>
     {

@@ -14,12 +14,10 @@ namespace SecsAdaptor.Tests
         }
     }
 
-    /// <summary>PLC jobs: IOLIST values, EVENT words, ALARMLIST words, the local/remote word 12100
+    /// <summary>The PLC: IOLIST values, EVENT words, ALARMLIST words, the local/remote word 12100
     /// and the lock word, played by writing the PLC memory file.</summary>
     public class PlcTests : IClassFixture<PlcFixture>
     {
-        private const int LockWord = 910;
-        private const int LocalRemoteWord = 12100;
         private readonly Adaptor cv_Adaptor;
 
         public PlcTests(PlcFixture m_Fixture)
@@ -146,40 +144,40 @@ namespace SecsAdaptor.Tests
         [Fact]
         public void LocalRemoteWordSwitchesTheControlStateAndFollowsIt()
         {
-            cv_Adaptor.SetWord(LocalRemoteWord, 0);
+            cv_Adaptor.SetWord(Adaptor.LocalRemoteWord, 0);
             Host host = cv_Adaptor.OnlineHost();
-            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(LocalRemoteWord) == 1));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(Adaptor.LocalRemoteWord) == 1));
             host.ClearPrimaries();
 
-            cv_Adaptor.SetWord(LocalRemoteWord, 0);
+            cv_Adaptor.SetWord(Adaptor.LocalRemoteWord, 0);
             AssertControlState(host.WaitEvent(2), 4);
-            cv_Adaptor.SetWord(LocalRemoteWord, 1);
+            cv_Adaptor.SetWord(Adaptor.LocalRemoteWord, 1);
             AssertControlState(host.WaitEvent(3), 5);
 
             Assert.Equal(0, Command(host, "LOCAL"));
             AssertControlState(host.WaitEvent(2), 4);
-            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(LocalRemoteWord) == 0));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(Adaptor.LocalRemoteWord) == 0));
             Assert.Null(host.WaitEvent(3, 600));
         }
 
         [Fact]
         public void GoingRemoteLocksThePlc()
         {
-            cv_Adaptor.SetWord(LockWord, 0);
+            cv_Adaptor.SetWord(Adaptor.LockWord, 0);
             Host host = cv_Adaptor.OnlineHost();
-            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(LockWord) == 1));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(Adaptor.LockWord) == 1));
 
             Assert.Equal(0, Command(host, "LOCAL"));
-            cv_Adaptor.SetWord(LockWord, 0);
+            cv_Adaptor.SetWord(Adaptor.LockWord, 0);
             Assert.Equal(0, Command(host, "REMOTE"));
-            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(LockWord) == 1));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(Adaptor.LockWord) == 1));
 
             Assert.Equal(0, Command(host, "LOCAL"));
-            cv_Adaptor.SetWord(LockWord, 0);
+            cv_Adaptor.SetWord(Adaptor.LockWord, 0);
             host.ClearPrimaries();
-            cv_Adaptor.SetWord(LocalRemoteWord, 1);
+            cv_Adaptor.SetWord(Adaptor.LocalRemoteWord, 1);
             Assert.NotNull(host.WaitEvent(3));
-            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(LockWord) == 1));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(Adaptor.LockWord) == 1));
         }
     }
 }

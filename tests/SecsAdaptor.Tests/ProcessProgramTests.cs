@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SecsAdaptor.Tests
 {
-    /// <summary>Process program jobs: recipe files under RecipePath (S7F1, S7F3, S7F5) and the
+    /// <summary>Process programs: recipe files under RecipePath (S7F1, S7F3, S7F5) and the
     /// recipe database (S7F17, S7F19, S7F23, S7F25).</summary>
     public class ProcessProgramTests : IClassFixture<ProgramFixture>
     {

@@ -141,13 +141,13 @@ namespace SecsAdaptor.Tests
             Act("Local");
             Assert.NotNull(host.WaitEvent(2));
             Assert.Equal(4u, host.Send(1, 3, Item.L(Item.U4(1))).RootItem.Items[0].AsU4);
-            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(12100) == 0));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(Adaptor.LocalRemoteWord) == 0));
 
-            cv_Adaptor.SetWord(910, 0);
+            cv_Adaptor.SetWord(Adaptor.LockWord, 0);
             Act("Remote");
             Assert.NotNull(host.WaitEvent(3));
             Assert.Equal(5u, host.Send(1, 3, Item.L(Item.U4(1))).RootItem.Items[0].AsU4);
-            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(12100) == 1 && cv_Adaptor.GetWord(910) == 1));
+            Assert.True(Adaptor.WaitUntil(() => cv_Adaptor.GetWord(Adaptor.LocalRemoteWord) == 1 && cv_Adaptor.GetWord(Adaptor.LockWord) == 1));
         }
 
         [Fact]
